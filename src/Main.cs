@@ -300,7 +300,7 @@ namespace RagingLoopAccessibility.Core
             SceneManager.sceneLoaded -= OnSceneLoaded;
             // Harmony patches and the scene hook are removed before Tolk shuts down, so no hook
             // can call Output after shutdown.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGUID);
             TolkWrapper.Shutdown();
         }
         

@@ -376,5 +376,347 @@ namespace RagingLoopAccessibility.Core
                 LogErrorThrottled("click_error", $"Click error: {ex.Message}\n{ex.StackTrace}", 5f);
             }
         }
+
+        // ==================== Core: start, per-frame update and shared helpers ====================
+
+        private static readonly BepInEx.Logging.ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("MenuNavigator");
+
+        /// <summary>
+        /// Minimum seconds between two handled presses of the same key on the options screen.
+        /// </summary>
+        private const float KEY_DEBOUNCE_TIME = 0.1f;
+
+        /// <summary>
+        /// The script command that shows a SpriteStudio card in a bust slot, written as
+        /// "SetSpriteStudio(slot, id, ...)"; date cards use slot 8.
+        /// </summary>
+        private const string DateCardCommandPrefix = "SetSpriteStudio";
+
+        /// <summary>
+        /// The game's button component type, resolved by name in Initialize. Every scan and click
+        /// reads its fields, so nothing can be listed or clicked while it is null.
+        /// </summary>
+        private static Type _buttonType = null;
+
+        public static void Initialize()
+        {
+            _buttonType = Type.GetType("GameButton, Assembly-CSharp");
+            if (IsNull(_buttonType))
+            {
+                Log.LogWarning("Button type GameButton not found; menus cannot be listed.");
+            }
+            _initialized = true;
+            _firstUpdate = true;
+            LogVerbose("MenuNavigator initialized.");
+        }
+
+        /// <summary>
+        /// Called from Main.Update every frame. The active screen's own handler gets the keys; the
+        /// generic button list only takes what no screen handler claims.
+        /// </summary>
+        public static void DoUpdate()
+        {
+            if (!_initialized) return;
+
+            // A second call in the same frame would handle the same key press twice.
+            int frame = Time.frameCount;
+            if (frame == _lastProcessedFrame) return;
+            _lastProcessedFrame = frame;
+            float now = Time.time;
+            _lastUpdateTime = now;
+
+            if (_lastEnterFrame != frame) _enterHandledThisFrame = false;
+            if (_lastEscFrame != frame) _escHandledThisFrame = false;
+            _escPressedThisFrame = Input.GetKeyDown(KeyCode.Escape);
+            if (_escPressedThisFrame) _escPressedFrame = frame;
+
+            try
+            {
+                string sceneName = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
+
+                // The language is read again on every scene change, so a choice made on the
+                // language screen takes effect on the next screen.
+                if (_firstUpdate || !_languageDetected || sceneName != _lastSceneName)
+                {
+                    _firstUpdate = false;
+                    DetectGameLanguage();
+                }
+
+                // The lock taken around a dialog click is lifted once its time has passed.
+                if (_unlockInputTime > 0f && now >= _unlockInputTime)
+                {
+                    _unlockInputTime = 0f;
+                    SetKeyInputAllLock(false);
+                }
+
+                // Buttons are rescanned at once on a scene change and then twice a second.
+                if (sceneName != _lastSceneName || now - _lastScanTime >= 0.5f)
+                {
+                    _lastScanTime = now;
+                    ScanButtons();
+                }
+
+                ProcessPendingMenuActionStateRead();
+                if (sceneName == "MainScene")
+                {
+                    ProcessMainSceneDateCardAnnounce();
+                }
+                HandleBacklogSceneInput();
+
+                if (IsChartDetailSceneActive())
+                {
+                    HandleChartDetailSceneInput();
+                }
+                else if (IsSaveLoadSceneActive())
+                {
+                    HandleSaveLoadSceneInput();
+                }
+                else if (sceneName == "OptionScene")
+                {
+                    HandleOptionSceneInput();
+                }
+                else if (sceneName == "KeylistScene")
+                {
+                    HandleKeylistSceneInput();
+                }
+                else if (sceneName == "MainScene" && IsMenuUIActive())
+                {
+                    HandleMenuUIInput();
+                }
+                else
+                {
+                    if (sceneName == "MainScene")
+                    {
+                        CheckForSelectionChoices();
+                    }
+
+                    if (_isSelectionActive)
+                    {
+                        HandleSelectionInput();
+                    }
+                    else if (sceneName == "ExtraScene" && _escPressedThisFrame && !_escHandledThisFrame)
+                    {
+                        HandleExtraSceneEsc();
+                    }
+                    else
+                    {
+                        HandleButtonListInput(sceneName);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                LogErrorThrottled("do_update", "DoUpdate error: " + ex.Message, 5f);
+            }
+        }
+
+        /// <summary>
+        /// Arrows move through _buttons with wrap-around and speak the new button; Enter clicks it
+        /// unless another handler took Enter this frame.
+        /// </summary>
+        private static void HandleButtonListInput(string sceneName)
+        {
+            if (_buttons.Count == 0) return;
+
+            int step = 0;
+            if (Input.GetKeyDown(KeyCode.UpArrow) || Input.GetKeyDown(KeyCode.LeftArrow)) step = -1;
+            else if (Input.GetKeyDown(KeyCode.DownArrow) || Input.GetKeyDown(KeyCode.RightArrow)) step = 1;
+
+            if (step != 0)
+            {
+                _currentIndex = (Math.Max(_currentIndex, 0) + step + _buttons.Count) % _buttons.Count;
+                if (sceneName == "ChartSelectScene") ReadChartButton();
+                else ReadButton();
+            }
+            else if ((Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) && !_enterHandledThisFrame)
+            {
+                _enterHandledThisFrame = true;
+                _lastEnterFrame = Time.frameCount;
+                ClickButton();
+            }
+        }
+
+        /// <summary>
+        /// Key list screen: the list is built once per visit, Up/Down move with wrap-around, Enter
+        /// opens the key in the game and reads its body shortly after, Escape presses the back
+        /// button.
+        /// </summary>
+        private static void HandleKeylistSceneInput()
+        {
+            if (!_keylistInitialized)
+            {
+                InitializeKeylistScene();
+            }
+
+            // The body is read after a short delay so the game's own screen change comes first.
+            if (_pendingKeylistBody != null && Time.time >= _pendingKeylistBodyTime)
+            {
+                string body = _pendingKeylistBody;
+                _pendingKeylistBody = null;
+                TolkWrapper.Output(body, true);
+            }
+
+            int count = _keylistButtons.Count;
+            if (count == 0) return;
+
+            if (Input.GetKeyDown(KeyCode.UpArrow))
+            {
+                _keylistIndex = (_keylistIndex - 1 + count) % count;
+                ReadKeylistItem();
+            }
+            else if (Input.GetKeyDown(KeyCode.DownArrow))
+            {
+                _keylistIndex = (_keylistIndex + 1) % count;
+                ReadKeylistItem();
+            }
+            else if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))
+            {
+                _enterHandledThisFrame = true;
+                _lastEnterFrame = Time.frameCount;
+
+                Component btn = _keylistButtons[_keylistIndex];
+                if (NotNull(btn) && !IsDestroyed(btn))
+                {
+                    ClickGameButton(btn);
+                }
+
+                // Locked keys have an empty body, so nothing is read for them.
+                string keyBody = _keylistIndex < _keylistBodies.Count ? _keylistBodies[_keylistIndex] : "";
+                if (!string.IsNullOrEmpty(keyBody))
+                {
+                    _pendingKeylistBody = keyBody;
+                    _pendingKeylistBodyTime = Time.time + 0.3f;
+                }
+            }
+            else if (Input.GetKeyDown(KeyCode.Escape))
+            {
+                _escHandledThisFrame = true;
+                _lastEscFrame = Time.frameCount;
+                if (!TryClickBackButtonFallback())
+                {
+                    LogErrorThrottled("keylist_esc", "KeylistScene ESC back button not found.", 5f);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sets _isChinese and _isJapanese from GameInitialize.Lang. The Chinese patch replaces
+        /// the English text, so it counts as Chinese whatever the game reports.
+        /// </summary>
+        private static void DetectGameLanguage()
+        {
+            _languageDetected = true;
+            string lang = "";
+            try
+            {
+                Type gameInitType = Type.GetType("GameInitialize, Assembly-CSharp");
+                FieldInfo langField = NotNull(gameInitType) ? gameInitType.GetField("Lang", BindingFlags.Public | BindingFlags.Static) : null;
+                object langValue = NotNull(langField) ? langField.GetValue(null) : null;
+                if (NotNull(langValue)) lang = langValue.ToString().ToLowerInvariant();
+            }
+            catch (Exception ex)
+            {
+                LogErrorThrottled("detect_language", "DetectGameLanguage error: " + ex.Message, 30f);
+            }
+
+            _isChinese = lang.StartsWith("zh") || IsChinesePatchInstalled();
+            _isJapanese = !_isChinese && (lang.StartsWith("ja") || lang.StartsWith("jp"));
+        }
+
+        /// <summary>
+        /// The spoken name of an option row, from its opt_sys_l*, opt_sou_l* or opt_cha_l* child.
+        /// A row without one is spoken by its object name.
+        /// </summary>
+        private static string GetOptionLabel(Component optionRow)
+        {
+            string label = GetLabelNameFromOptionRow(optionRow);
+            if (string.IsNullOrEmpty(label))
+            {
+                return IsNull(optionRow) ? "" : optionRow.gameObject.name;
+            }
+
+            switch (label)
+            {
+                case "opt_sys_l02": return L("Secret", "秘密", "シークレット");
+                case "opt_sys_l03": return L("Text Speed", "文字速度", "テキスト速度");
+                case "opt_sys_l04": return L("Auto Speed", "自动速度", "オート速度");
+                case "opt_sys_l05": return L("Horror Effects", "恐怖演出", "ホラー演出");
+                case "opt_sys_l06": return L("Skip All", "全部快进", "全てスキップ");
+                case "opt_sys_l07": return L("Text Box Opacity", "文本框透明度", "テキストボックス透明度");
+                case "opt_sys_l08": return L("Hide Buttons", "隐藏按钮", "ボタン非表示");
+                case "opt_sys_l14": return L("Reset Settings", "初始化设置", "設定を初期化");
+                case "opt_sys_l17": return L("All Voices", "全部语音", "全ボイス");
+                case "opt_sys_l22": return L("Unlock All", "全部解锁", "全て解放");
+                case "opt_sys_l24": return L("Full Screen", "全屏", "フルスクリーン");
+                case "opt_sou_l02": return L("BGM Volume", "背景音乐音量", "BGM音量");
+                case "opt_sou_l03": return L("Sound Effect Volume", "音效音量", "効果音音量");
+                case "opt_sou_l15": return L("System Sound", "系统音效", "システム音");
+                case "opt_sou_l16": return L("Ruby Text", "注音", "ルビ");
+            }
+
+            int voiceRow;
+            if (label.StartsWith("opt_cha_l") && int.TryParse(label.Substring(9), out voiceRow))
+            {
+                // The last character row holds every remaining voice.
+                if (voiceRow == 18) return L("Other Voices", "其他语音", "その他のボイス");
+                return L("Character Voice ", "角色语音 ", "キャラクターボイス ") + voiceRow;
+            }
+            return label;
+        }
+
+        /// <summary>
+        /// Verbose-only dump of a hierarchy, one object per line, indented by depth.
+        /// </summary>
+        private static void LogChildren(Transform parent, int depth, int maxDepth)
+        {
+            if (!Main.VerboseLoggingEnabled || IsNull(parent) || depth > maxDepth) return;
+
+            LogVerbose(new string(' ', depth * 2) + parent.name + (parent.gameObject.activeInHierarchy ? "" : " (inactive)"));
+            for (int i = 0; i < parent.childCount; i++)
+            {
+                LogChildren(parent.GetChild(i), depth + 1, maxDepth);
+            }
+        }
+
+        private static void LogVerbose(string message)
+        {
+            if (Main.VerboseLoggingEnabled)
+            {
+                Log.LogInfo(message);
+            }
+        }
+
+        /// <summary>
+        /// Logs an error at most once per interval (seconds of real time) for each key.
+        /// </summary>
+        private static void LogErrorThrottled(string key, string message, float interval)
+        {
+            float now = Time.realtimeSinceStartup;
+            float last;
+            if (_throttledLogTimes.TryGetValue(key, out last) && now - last < interval) return;
+
+            _throttledLogTimes[key] = now;
+            Log.LogError(message);
+        }
+
+        /// <summary>
+        /// True for a null reference and for a destroyed Unity object, which only compares equal
+        /// to null through Unity's own operator.
+        /// </summary>
+        private static bool IsNull(object obj)
+        {
+            UnityEngine.Object unityObj = obj as UnityEngine.Object;
+            return obj == null || (!ReferenceEquals(unityObj, null) && unityObj == null);
+        }
+
+        private static bool NotNull(object obj)
+        {
+            return !IsNull(obj);
+        }
+
+        private static bool IsDestroyed(UnityEngine.Object obj)
+        {
+            return obj == null;
+        }
     }
 }
