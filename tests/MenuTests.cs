@@ -31,17 +31,20 @@ public class MenuTests
         Host.Button("ls_jp", null, 300);
         Host.Button("ls_en", null, 100);
         Host.Button("ls_zh", null, 200);
+        Host.Button("tb02_cancel", null, 400);
         Host.Button("dummy_ls_en", null, 0);
         Host.Button("background_tb01", null, 50);
         Host.Button("decoration", null, 60);
         Host.Button("ls_ste", null, 70).Enabled = false;
         Host.Button("ls_stz", null, 80).gameObject.SetActive(false);
         host.Step(2);
-        Assert.Equal("English, 1/3", Host.Last);
+        Assert.Equal("English, 1/4", Host.Last);
         host.Press(KeyCode.DownArrow);
-        Assert.Equal("简体中文, 2/3", Host.Last);
+        Assert.Equal("简体中文, 2/4", Host.Last);
         host.Press(KeyCode.DownArrow);
-        Assert.Equal("日本語, 3/3", Host.Last);
+        Assert.Equal("日本語, 3/4", Host.Last);
+        host.Press(KeyCode.DownArrow);
+        Assert.Equal("Options, 4/4", Host.Last);
     }
 
     [Fact]

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-public enum FlagType { Global, Local }
+public enum FlagType { Global }
 
 public class SlotData
 {
@@ -38,6 +38,7 @@ public static class SaveData
 
     public static bool GetFlag(FlagType type, int id) => flags.Contains((type, id));
 
+    /// <summary>Stand-in only: sets a flag, as the game does while playing.</summary>
     public static void SetFlag(FlagType type, int id, bool value)
     {
         if (value) flags.Add((type, id)); else flags.Remove((type, id));

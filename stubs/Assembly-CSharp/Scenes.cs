@@ -204,7 +204,7 @@ public static class KeyInput
 
 public static class Game
 {
-    public enum SceneMode { Single, Additive }
+    public enum SceneMode { Single }
 
     public static void ChangeScene(string sceneName, SceneMode mode) => SceneManager.LoadScene(sceneName);
     public static void ReturnScene(string sceneName) => SceneManager.LoadScene(sceneName);

@@ -74,7 +74,6 @@ namespace UnityEngine
             all.Add(this);
         }
 
-        public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { _activeSelf = value; }
 
