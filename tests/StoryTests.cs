@@ -121,6 +121,20 @@ public class StoryTests
     }
 
     [Fact]
+    public void MenuFallsBackToButtonNamesWithoutActionList()
+    {
+        using var host = new Host();
+        Scene(host);
+        var menu = Host.Add<MenuUI>("MenuUI");
+        Host.Button("xb11", menu.gameObject, 200, 0);
+        Host.Button("xb10", menu.gameObject, 100, 0);
+        Host.Button("xb02", menu.gameObject, 0, 0);
+        Host.Button("background", menu.gameObject, 50, 0);
+        Assert.Equal(new[] { "Skip (Read), 1/2" }, host.Said(() => host.Step(2)));
+        Assert.Equal(new[] { "Return to Title, 2/2" }, host.Said(() => host.Press(KeyCode.RightArrow)));
+    }
+
+    [Fact]
     public void MenuTakesKeysFromChoicesAndClosesWithSpace()
     {
         using var host = new Host();
