@@ -65,8 +65,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -109,10 +107,7 @@ namespace UnityEngine
 
         public void SendMessage(string methodName, SendMessageOptions options)
         {
-            bool received = false;
-            foreach (var mb in components.OfType<MonoBehaviour>().ToList()) received |= mb.Call(methodName);
-            if (!received && options == SendMessageOptions.RequireReceiver)
-                throw new MissingMethodException(name, methodName);
+            foreach (var mb in components.OfType<MonoBehaviour>().ToList()) mb.Call(methodName);
         }
 
         public static GameObject Find(string name) => all.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
