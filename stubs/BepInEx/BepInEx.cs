@@ -120,14 +120,14 @@ namespace BepInEx.Logging
 
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string _sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { _sourceName = sourceName; }
 
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
 
-        private void Write(string level, object data) => Console.WriteLine($"[{level}:{SourceName}] {data}");
+        private void Write(string level, object data) => Console.WriteLine($"[{level}:{_sourceName}] {data}");
     }
 }

@@ -136,7 +136,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren(typeof(T), false).Cast<T>().ToArray();
     }
 
