@@ -700,16 +700,16 @@ namespace RagingLoopAccessibility.Core
             }
 
             // Sort buttons
-            if (sn == "ExtraScene")
+            if (!dialogHandled && sn == "ExtraScene")
             {
                 // On the extras screen buttons are ordered by ascending world y; everywhere else
-                // they are ordered left to right by x.
+                // they are ordered left to right by x. A dialog's buttons keep their No-first order.
                 _buttons.Sort((a, b) =>
                 {
                     return a.transform.position.y.CompareTo(b.transform.position.y);
                 });
             }
-            else
+            else if (!dialogHandled)
             {
                 _buttons.Sort((a, b) =>
                 {

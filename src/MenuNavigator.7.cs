@@ -490,7 +490,7 @@ namespace RagingLoopAccessibility.Core
                         CheckForSelectionChoices();
                     }
 
-                    if (_isSelectionActive)
+                    if (sceneName == "MainScene" && _isSelectionActive)
                     {
                         HandleSelectionInput();
                     }

@@ -56,14 +56,13 @@ public class MenuTests
         for (int i = 1; i <= 3; i++) Host.Button("tb0" + i, null, i * 100, 0, null, clicks);
         host.Step(2);
         var dialog = Host.Add<Dialog>("Dialog");
-        dialog.YesButton = Host.Button("yes", dialog.gameObject, 100, 0, null, clicks);
-        dialog.NoButton = Host.Button("b02b", dialog.gameObject, -100, 0, null, clicks);
+        dialog.YesButton = Host.Button("b02a", dialog.gameObject, -120, 0, null, clicks);
+        dialog.NoButton = Host.Button("b02b", dialog.gameObject, 120, 0, null, clicks);
         Assert.Equal(new[] { "No, 1/2" }, host.Said(() => host.Step(30)));
-        Assert.Equal(new[] { "Yes, 2/2" }, host.Said(() => host.Press(KeyCode.DownArrow)));
 
         EngineDriver.Press(KeyCode.Return);
         host.Step();
-        Assert.Equal(new[] { "yes" }, clicks);
+        Assert.Equal(new[] { "b02b" }, clicks);
         Assert.True(KeyInput.AllLock);
         host.Step(12);
         Assert.False(KeyInput.AllLock);

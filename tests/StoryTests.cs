@@ -153,6 +153,30 @@ public class StoryTests
     }
 
     [Fact]
+    public void ChoiceKeysStayOnStoryScreen()
+    {
+        using var host = new Host();
+        var scene = Scene(host);
+        Choice(scene, "choice_a", 100, "Cross the bridge", null);
+        Choice(scene, "choice_b", 0, "Wait for dawn", null);
+        Assert.Equal(new[] { "Cross the bridge, 1/2" }, host.Said(() => host.Step(2)));
+        var menu = Host.Add<MenuUI>("MenuUI");
+        Host.Button("xb01", menu.gameObject, 0, 0);
+        Host.Button("xb11", menu.gameObject, 100, 0).OnClicked = () => Game.ChangeScene("TitleScene", Game.SceneMode.Single);
+        Assert.Equal(new[] { "Auto Advance, 1/2" }, host.Said(() => host.Step(2)));
+        host.Press(KeyCode.LeftArrow);
+        host.Press(KeyCode.Return);
+        Assert.Equal("TitleScene", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+
+        for (int i = 1; i <= 3; i++) Host.Button("tb0" + i, null, i * 100, 0);
+        Assert.Equal(new[] { "Read, 1/3" }, host.Said(() => host.Step(30)));
+        KeyInput.AllLock = false;
+        host.Step(2);
+        Assert.False(KeyInput.AllLock);
+        Assert.Equal(new[] { "Options, 2/3" }, host.Said(() => host.Press(KeyCode.RightArrow)));
+    }
+
+    [Fact]
     public void AutoAndSkipStateMessages()
     {
         using var host = new Host();
