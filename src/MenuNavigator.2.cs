@@ -566,12 +566,23 @@ namespace RagingLoopAccessibility.Core
 
             if (Input.GetKeyDown(KeyCode.Tab))
             {
-                if (_chartDetailCategory == 0)
+                bool forward = !(Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
+                if (_chartDetailCategory == 0 && forward && _chartDetailFilterCategory == 3 && _chartDetailSystemButtons.Count > 0)
+                {
+                    // Tab past the last filter moves to the Save, Load and Back buttons, and the
+                    // filter starts again at All for the way back.
+                    _chartDetailFilterCategory = 0;
+                    _chartDetailIndex = 0;
+                    _chartDetailCategory = 1;
+                    _chartDetailSystemIndex = 0;
+                    ReadChartDetailSystemButton();
+                }
+                else if (_chartDetailCategory == 0)
                 {
                     // Tab on the node list cycles the filter, and Shift+Tab cycles it backward.
                     // From the system buttons, Tab goes back to the node list without changing the
                     // filter.
-                    SwitchFilterCategory(!(Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)));
+                    SwitchFilterCategory(forward);
                 }
                 else
                 {

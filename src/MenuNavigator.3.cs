@@ -442,6 +442,8 @@ namespace RagingLoopAccessibility.Core
                     announce += btnName + ", 1/" + _saveLoadDialogButtons.Count;
                 }
                 TolkWrapper.Output(announce, true);
+                // The list screen's lock is released once, so input falls through to the game.
+                if (_saveLoadDialogButtons.Count == 0) SetKeyInputAllLock(false);
             }
             
             // With no active buttons, the keys are not locked and input falls through to the game.
@@ -523,8 +525,8 @@ namespace RagingLoopAccessibility.Core
 
             Type keyInputType = Type.GetType("KeyInput, Assembly-CSharp");
 
-            // Reflection reads the button's OnClicked delegate and invokes its method on the
-            // target directly, without parameters.
+            // Reflection reads the button's OnClicked delegate and invokes it without
+            // parameters.
             FieldInfo onClickedField = btn.GetType().GetField("OnClicked", BindingFlags.Public | BindingFlags.Instance);
             if (NotNull(onClickedField))
             {
@@ -533,9 +535,8 @@ namespace RagingLoopAccessibility.Core
                 {
                     try
                     {
-                        // Invoking del.Method on del.Target calls only that one method, so any
-                        // further handlers in a multicast delegate are not run.
-                        del.Method.Invoke(del.Target, null);
+                        // DynamicInvoke runs every handler in a multicast delegate.
+                        del.DynamicInvoke();
                         if (NotNull(keyInputType))
                         {
                             FieldInfo allLockField = keyInputType.GetField("AllLock", BindingFlags.Public | BindingFlags.Static);

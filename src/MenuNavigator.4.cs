@@ -185,9 +185,9 @@ namespace RagingLoopAccessibility.Core
             
             try
             {
-                // The delegate is invoked through reflection on its target, which is the same call
-                // the game's own click would make.
-                onClicked.Method.Invoke(onClicked.Target, null);
+                // The delegate is invoked with all its handlers, which is the same call the game's
+                // own click would make.
+                onClicked.DynamicInvoke();
             }
             catch (Exception ex)
             {
@@ -1031,7 +1031,7 @@ namespace RagingLoopAccessibility.Core
                     System.Delegate centerkeyTask = ckField.GetValue(button) as System.Delegate;
                     if (NotNull(centerkeyTask))
                     {
-                        centerkeyTask.Method.Invoke(centerkeyTask.Target, null);
+                        centerkeyTask.DynamicInvoke();
                         
                         _pendingStateRead = true;
                         _stateReadTime = Time.time + 0.1f;

@@ -809,24 +809,24 @@ namespace RagingLoopAccessibility.Core
 
         /// <summary>
         /// Sets KeyInput.AllLock only when the value differs, so repeated calls do not write to the
-        /// field or log.
+        /// field or log. Returns false only when the lock already held that value.
         /// </summary>
-        private static void SetKeyInputAllLock(bool locked)
+        private static bool SetKeyInputAllLock(bool locked)
         {
             try
             {
                 var type = Type.GetType("KeyInput, Assembly-CSharp");
                 if (IsNull(type))
-                    return;
+                    return true;
 
                 var allLockField = type.GetField("AllLock", BindingFlags.Public | BindingFlags.Static);
                 if (IsNull(allLockField))
-                    return;
+                    return true;
 
                 var current = allLockField.GetValue(null);
                 bool currentBool = (current is bool) && (bool)current;
                 if (currentBool == locked)
-                    return;
+                    return false;
 
                 allLockField.SetValue(null, locked);
                 LogOptionSliderVerbose("Option KeyInput.AllLock set to " + locked);
@@ -835,6 +835,7 @@ namespace RagingLoopAccessibility.Core
             {
                 LogErrorThrottled("option_keyinput_lock", "SetKeyInputAllLock error: " + e.Message, 5f);
             }
+            return true;
         }
 
         /// <summary>
@@ -846,10 +847,9 @@ namespace RagingLoopAccessibility.Core
             if (_optionSceneNativeInputLocked)
                 return;
 
-            SetKeyInputAllLock(true);
             // The flag is set even if the reflection write failed, so a failure is not retried
-            // every frame.
-            _optionSceneNativeInputLocked = true;
+            // every frame. It stays clear while the game already holds the lock.
+            _optionSceneNativeInputLocked = SetKeyInputAllLock(true);
         }
 
         private static void ReleaseOptionSceneNativeInputLock()

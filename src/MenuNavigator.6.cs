@@ -324,9 +324,8 @@ namespace RagingLoopAccessibility.Core
                 var del = pressedField.GetValue(btn) as Delegate;
                 if (NotNull(del))
                 {
-                    // Invoking through del.Method runs only the delegate's first target; any other
-                    // handlers added to a multicast delegate are skipped.
-                    del.Method.Invoke(del.Target, null);
+                    // DynamicInvoke runs every handler added to a multicast delegate.
+                    del.DynamicInvoke();
                     invoked = true;
                 }
             }
@@ -336,12 +335,13 @@ namespace RagingLoopAccessibility.Core
                 var del = releasedField.GetValue(btn) as Delegate;
                 if (NotNull(del))
                 {
-                    del.Method.Invoke(del.Target, null);
-                    // If only OnReleased fired, with no OnPressed, the search continues and
-                    // OnClicked may fire as well.
-                    if (invoked) return;
+                    del.DynamicInvoke();
+                    invoked = true;
                 }
             }
+
+            // OnPressed or OnReleased, or both, end the search, so OnClicked does not fire as well.
+            if (invoked) return;
 
             // Fallback: OnClicked
             var clickedField = _buttonType.GetField("OnClicked",
@@ -358,7 +358,7 @@ namespace RagingLoopAccessibility.Core
                         {
                             // Only OnClicked is wrapped in a try; exceptions from the other
                             // delegates reach the caller.
-                            method.Invoke(del.Target, null);
+                            del.DynamicInvoke();
                         }
                         catch (Exception ex)
                         {
@@ -379,7 +379,7 @@ namespace RagingLoopAccessibility.Core
                 var del = centerField.GetValue(btn) as Delegate;
                 if (NotNull(del))
                 {
-                    del.Method.Invoke(del.Target, null);
+                    del.DynamicInvoke();
                     return;
                 }
             }

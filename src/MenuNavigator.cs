@@ -739,9 +739,9 @@ namespace RagingLoopAccessibility.Core
             }
 
             string goName = btn.gameObject.name;
-            // The lower-case check catches "cancel" inside longer names. The exact "Cancel" check
-            // covers the capitalised name that the Contains test misses.
-            if (goName.Contains("cancel") || goName == "Cancel") return L("Cancel", "取消", "キャンセル");
+            // "cancel" in any case, also inside longer names such as "BtnCancel", is spoken as
+            // Cancel.
+            if (goName.ToLower().Contains("cancel")) return L("Cancel", "取消", "キャンセル");
             return goName;
         }
 

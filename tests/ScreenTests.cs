@@ -54,8 +54,20 @@ public class ScreenTests
         using var host = new Host();
         var clicks = new List<string>();
         var scene = Chart(host, clicks);
+        scene.SaveButton = Host.Button("save", null, 0, 0, null, clicks);
+        scene.SaveButton.OnPressed = () => clicks.Add("save pressed");
         scene.key = new SceneKey { ShortcutCancel = Host.Button("b01", null, 0, 0, null, clicks) };
         host.Step(2);
+        // Tab past the last filter reaches the system buttons; a button is clicked once.
+        host.Press(KeyCode.Tab);
+        host.Press(KeyCode.Tab);
+        host.Press(KeyCode.Tab);
+        Assert.Equal(new[] { "Save, 1/2" }, host.Said(() => host.Press(KeyCode.Tab)));
+        host.Press(KeyCode.Return);
+        Assert.Equal(new[] { "save pressed" }, clicks);
+        Assert.Equal(new[] { "Back, 2/2" }, host.Said(() => host.Press(KeyCode.DownArrow)));
+        Assert.Equal(new[] { "All, Village, Day 1 (Normal), 1/3" }, host.Said(() => host.Press(KeyCode.Tab)));
+        clicks.Clear();
         host.Press(KeyCode.Escape);
         Assert.Equal(new[] { "b01" }, clicks);
 
