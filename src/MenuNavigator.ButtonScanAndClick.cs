@@ -182,10 +182,10 @@ namespace RagingLoopAccessibility.Core
                 // This row reads the first character's voice volume through a separate helper
                 // instead of a SaveData field, and is clamped to the same 0 to 4 range.
                 case "opt_sys_l17": // Voice volume of the first character
-                    int val17 = GetFirstCharacterVoiceVolume();
-                    if (val17 < 0) val17 = 0;
-                    if (val17 > 4) val17 = 4;
-                    return val17;
+                    int voiceAllLevel = GetFirstCharacterVoiceVolume();
+                    if (voiceAllLevel < 0) voiceAllLevel = 0;
+                    if (voiceAllLevel > 4) voiceAllLevel = 4;
+                    return voiceAllLevel;
                 case "opt_sys_l07": // Opacity
                     fieldName = "Opacity";
                     inverted = false;
@@ -226,13 +226,13 @@ namespace RagingLoopAccessibility.Core
             {
                 try
                 {
-                    var arrField = common.GetType().GetField("VoiceVolume", BindingFlags.Public | BindingFlags.Instance);
-                    if (NotNull(arrField))
+                    var voiceVolumeField = common.GetType().GetField("VoiceVolume", BindingFlags.Public | BindingFlags.Instance);
+                    if (NotNull(voiceVolumeField))
                     {
-                        var arrObj = arrField.GetValue(common);
-                        if (NotNull(arrObj))
+                        var voiceVolume = voiceVolumeField.GetValue(common);
+                        if (NotNull(voiceVolume))
                         {
-                            var arrType = arrObj.GetType();
+                            var arrType = voiceVolume.GetType();
                             var itemProp = arrType.GetProperty("Item");
                             if (NotNull(itemProp))
                             {
@@ -241,7 +241,7 @@ namespace RagingLoopAccessibility.Core
                                     // VoiceVolume is read through its "Item" indexer so that any
                                     // indexable collection type works; an index past its end
                                     // throws and lands in the catch.
-                                    var valObj = itemProp.GetValue(arrObj, new object[] { characterIndex });
+                                    var valObj = itemProp.GetValue(voiceVolume, new object[] { characterIndex });
                                     if (NotNull(valObj))
                                         rawVal = (int)valObj;
                                 }
@@ -253,11 +253,11 @@ namespace RagingLoopAccessibility.Core
                 catch { rawVal = 2; }
 
                 // Voice rows return from here and never reach the named-field path below.
-                int robustIndex = rawVal;
-                if (robustIndex < 0) robustIndex = 0;
-                if (robustIndex > 4) robustIndex = 4;
+                int clampedIndex = rawVal;
+                if (clampedIndex < 0) clampedIndex = 0;
+                if (clampedIndex > 4) clampedIndex = 4;
                 
-                return robustIndex;
+                return clampedIndex;
             }
 
             if (IsNull(fieldName)) return 0;
@@ -501,7 +501,7 @@ namespace RagingLoopAccessibility.Core
                 string oldScene = _lastSceneName;
                 _lastSceneName = sceneName;
                 _lastButtonCount = -1;
-                _loggedMethods = false;
+                _optionSceneScanned = false;
                 _optionIndex = -1;
                 _keylistInitialized = false;
                 if (oldScene == "OptionScene" && sceneName != "OptionScene")
@@ -571,9 +571,9 @@ namespace RagingLoopAccessibility.Core
                     _pendingRescanTime = Time.time + 0.5f;
                     _optionButtons.Clear();
                 }
-                if (!_loggedMethods)
+                if (!_optionSceneScanned)
                 {
-                    _loggedMethods = true;
+                    _optionSceneScanned = true;
                     var optType = Type.GetType("OptionScene, Assembly-CSharp");
                     if (NotNull(optType))
                     {

@@ -93,9 +93,9 @@ namespace RagingLoopAccessibility.Core
                 Transform parent = t.parent;
                 if (IsNull(parent)) return nodeType;
 
-                string foundText = "";
-                string foundTextLower = "";
-                float minDist = float.MaxValue;
+                string foundTextAbove = "";
+                string foundTextSameLevel = "";
+                float minDistAbove = float.MaxValue;
                 float minDistSameLevel = float.MaxValue;
 
                 foreach (TextMesh tm in parent.GetComponentsInChildren<TextMesh>())
@@ -137,10 +137,10 @@ namespace RagingLoopAccessibility.Core
                     if (dy > 50f)
                     {
                         // Text above node (lower priority)
-                        if (dist < minDist)
+                        if (dist < minDistAbove)
                         {
-                            minDist = dist;
-                            foundText = displayText;
+                            minDistAbove = dist;
+                            foundTextAbove = displayText;
                         }
                     }
                     else
@@ -149,7 +149,7 @@ namespace RagingLoopAccessibility.Core
                         if (dist < minDistSameLevel)
                         {
                             minDistSameLevel = dist;
-                            foundTextLower = displayText;
+                            foundTextSameLevel = displayText;
                         }
                     }
                 }
@@ -161,12 +161,12 @@ namespace RagingLoopAccessibility.Core
                 var sb = new System.Text.StringBuilder();
                 // Example output: "Main text, upper text (Choice) [Key]". With no text found at
                 // all, this becomes "Choice [Key]".
-                if (!string.IsNullOrEmpty(foundTextLower))
-                    sb.Append(foundTextLower);
-                if (!string.IsNullOrEmpty(foundText))
+                if (!string.IsNullOrEmpty(foundTextSameLevel))
+                    sb.Append(foundTextSameLevel);
+                if (!string.IsNullOrEmpty(foundTextAbove))
                 {
                     if (sb.Length > 0) sb.Append(", ");
-                    sb.Append(foundText);
+                    sb.Append(foundTextAbove);
                 }
                 // The type goes in parentheses only when some text precedes it. Otherwise it
                 // stands alone.
@@ -219,16 +219,16 @@ namespace RagingLoopAccessibility.Core
                 // tied to this node by their relative offset only.
                 SpriteBase[] sprites = parent.GetComponentsInChildren<SpriteBase>();
                 bool hasKey = false;
-                bool hasLock = false;
-                bool hasMaskLock = false;
+                bool hasUnlockedLock = false;
+                bool hasLockedLock = false;
                 
-                foreach (SpriteBase sb in sprites)
+                foreach (SpriteBase sprite in sprites)
                 {
-                    if (IsDestroyed(sb)) continue;
-                    string spriteName = sb.gameObject.name;
-                    Vector3 sbPos = sb.transform.localPosition;
-                    float dx = sbPos.x - nodeLocalPos.x;
-                    float dy = sbPos.y - nodeLocalPos.y;
+                    if (IsDestroyed(sprite)) continue;
+                    string spriteName = sprite.gameObject.name;
+                    Vector3 spritePos = sprite.transform.localPosition;
+                    float dx = spritePos.x - nodeLocalPos.x;
+                    float dy = spritePos.y - nodeLocalPos.y;
                     
                     // Key/lock icons are positioned to the right of the node (x+100 to +300)
                     // and above the node (y+60 to +120)
@@ -243,17 +243,17 @@ namespace RagingLoopAccessibility.Core
                     if (spriteName.Contains("element06a"))
                         hasKey = true;
                     else if (spriteName.Contains("element06c"))
-                        hasLock = true;  // unlocked lock
+                        hasUnlockedLock = true;  // unlocked lock
                     else if (spriteName.Contains("element06b"))
-                        hasMaskLock = true;  // locked lock
+                        hasLockedLock = true;  // locked lock
                 }
                 
                 StringBuilder result = new StringBuilder();
                 // The tags come out in a fixed order of key, unlocked lock, then locked lock,
                 // separated by spaces, such as "[Key] [Lock (Locked)]".
                 if (hasKey) result.Append("[").Append(L("Key", "Key", "鍵")).Append("]");
-                if (hasLock) { if (result.Length > 0) result.Append(" "); result.Append("[").Append(L("Lock (Unlocked)", "锁 (已解锁)", "錠 (解除済)")).Append("]"); }
-                if (hasMaskLock) { if (result.Length > 0) result.Append(" "); result.Append("[").Append(L("Lock (Locked)", "锁 (未解锁)", "錠 (未解除)")).Append("]"); }
+                if (hasUnlockedLock) { if (result.Length > 0) result.Append(" "); result.Append("[").Append(L("Lock (Unlocked)", "锁 (已解锁)", "錠 (解除済)")).Append("]"); }
+                if (hasLockedLock) { if (result.Length > 0) result.Append(" "); result.Append("[").Append(L("Lock (Locked)", "锁 (未解锁)", "錠 (未解除)")).Append("]"); }
                 
                 return result.ToString();
             }

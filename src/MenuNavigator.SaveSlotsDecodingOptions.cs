@@ -86,16 +86,16 @@ namespace RagingLoopAccessibility.Core
                                             saveDesc = NotNull(dateField) ? dateField.GetValue(slotMeta) as string : "";
                                             
                                             // 提取并解码章节标签 (LastChartLabelMeta)
-                                            FieldInfo langField = slotMeta.GetType().GetField("LastChartLabelMeta", BindingFlags.Instance | BindingFlags.Public);
-                                            if (NotNull(langField))
+                                            FieldInfo chartLabelField = slotMeta.GetType().GetField("LastChartLabelMeta", BindingFlags.Instance | BindingFlags.Public);
+                                            if (NotNull(chartLabelField))
                                             {
-                                                string langGarbled = langField.GetValue(slotMeta) as string;
-                                                if (!string.IsNullOrEmpty(langGarbled))
+                                                string garbledLabel = chartLabelField.GetValue(slotMeta) as string;
+                                                if (!string.IsNullOrEmpty(garbledLabel))
                                                 {
-                                                    string decodedLang = DecodeUsingStrList(langGarbled);
-                                                    if (!string.IsNullOrEmpty(decodedLang))
+                                                    string decodedLabel = DecodeUsingStrList(garbledLabel);
+                                                    if (!string.IsNullOrEmpty(decodedLabel))
                                                     {
-                                                        title += ", " + decodedLang;
+                                                        title += ", " + decodedLabel;
                                                     }
                                                 }
                                             }
@@ -1025,10 +1025,10 @@ namespace RagingLoopAccessibility.Core
             Component button = optionRow.GetComponent(_buttonType);
             if (NotNull(button))
             {
-                FieldInfo ckField = _buttonType.GetField("CenterkeyTask", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (NotNull(ckField))
+                FieldInfo centerkeyTaskField = _buttonType.GetField("CenterkeyTask", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (NotNull(centerkeyTaskField))
                 {
-                    System.Delegate centerkeyTask = ckField.GetValue(button) as System.Delegate;
+                    System.Delegate centerkeyTask = centerkeyTaskField.GetValue(button) as System.Delegate;
                     if (NotNull(centerkeyTask))
                     {
                         centerkeyTask.DynamicInvoke();

@@ -26,7 +26,7 @@ namespace RagingLoopAccessibility.Core
         private static bool _isJapanese = false;
 
         private static bool _initialized = false;
-        private static bool _loggedMethods = false;
+        private static bool _optionSceneScanned = false;
 
         // Flag to track if Enter was handled this frame
         private static bool _enterHandledThisFrame = false;
@@ -250,16 +250,16 @@ namespace RagingLoopAccessibility.Core
         {
             if (_currentIndex < 0 || _currentIndex >= _buttons.Count) return;
 
-            var btnCheck = _buttons[_currentIndex];
-            if (IsNull(btnCheck)) return;
+            var btn = _buttons[_currentIndex];
+            if (IsNull(btn)) return;
 
             // Try to get descriptive name from button text object
-            string btnName = GetButtonReadableName(btnCheck);
+            string btnName = GetButtonReadableName(btn);
 
             // If no descriptive name, use the GameObject name
             if (string.IsNullOrEmpty(btnName))
             {
-                btnName = btnCheck.gameObject.name;
+                btnName = btn.gameObject.name;
             }
 
             // The position is 1-based for the listener, so index 0 of 5 is spoken as "1/5".

@@ -113,13 +113,13 @@ namespace RagingLoopAccessibility.Core
             }
             
             // Iterate through actual game buttons
-            int iNum = 1;
+            int keyNumber = 1;
             foreach (object btnObj in gameButtons)
             {
                 Component btn = btnObj as Component;
                 // Null or destroyed buttons are skipped but still consume a key number, because
-                // iNum is incremented outside this block. Titles therefore stay aligned with key
-                // numbers, while list positions can run shorter than the key count.
+                // keyNumber is incremented outside this block. Titles therefore stay aligned with
+                // key numbers, while list positions can run shorter than the key count.
                 if (NotNull(btn) && !IsDestroyed(btn))
                 {
                     _keylistButtons.Add(btn);
@@ -133,17 +133,17 @@ namespace RagingLoopAccessibility.Core
                             // Any reflection or cast failure here leaves the key locked, so a
                             // broken flag lookup reads every key as locked instead of aborting the
                             // scan.
-                            isUnlocked = (bool)getFlagMethod.Invoke(null, new object[] { globalFlag, iNum });
+                            isUnlocked = (bool)getFlagMethod.Invoke(null, new object[] { globalFlag, keyNumber });
                         }
                         catch { }
                     }
                     
                     // A key that is unlocked but has no text row falls through to the locked
                     // label, keeping the three lists the same length.
-                    if (isUnlocked && (iNum - 1) < titleList.Count)
+                    if (isUnlocked && (keyNumber - 1) < titleList.Count)
                     {
-                        string rawTitle = titleList[iNum - 1];
-                        string rawBody = bodyList[iNum - 1];
+                        string rawTitle = titleList[keyNumber - 1];
+                        string rawBody = bodyList[keyNumber - 1];
                         string title = DecodeTextCharByChar(rawTitle);
                         string body = DecodeTextCharByChar(rawBody);
                         // If decoding produces nothing, the raw column text is spoken instead of
@@ -155,12 +155,12 @@ namespace RagingLoopAccessibility.Core
                     {
                         // Locked entries are numbered by key number, not list position. With key 3
                         // locked, this reads "Key 3 (Locked)".
-                        _keylistTitles.Add(L("Key", "Key", "キー") + " " + iNum + " " + L("(Locked)", "(未解锁)", "(未解除)"));
+                        _keylistTitles.Add(L("Key", "Key", "キー") + " " + keyNumber + " " + L("(Locked)", "(未解锁)", "(未解除)"));
                         _keylistBodies.Add("");
                     }
                 }
                 
-                iNum++;
+                keyNumber++;
             }
             
             // Set even when no buttons were collected, so later code treats the keylist as
@@ -1162,11 +1162,11 @@ namespace RagingLoopAccessibility.Core
                 PropertyInfo textProp = ((object)btn).GetType().GetProperty("Text", BindingFlags.Public | BindingFlags.Instance);
                 if (NotNull(textProp))
                 {
-                    object textProp_val = textProp.GetValue(btn, null);
-                    TextMesh textProp_mesh = textProp_val as TextMesh;
-                    if (NotNull(textProp_mesh) && !string.IsNullOrEmpty(textProp_mesh.text))
+                    object propVal = textProp.GetValue(btn, null);
+                    TextMesh propMesh = propVal as TextMesh;
+                    if (NotNull(propMesh) && !string.IsNullOrEmpty(propMesh.text))
                     {
-                        return textProp_mesh.text;
+                        return propMesh.text;
                     }
                 }
 

@@ -279,15 +279,15 @@ namespace RagingLoopAccessibility.Patches
                     return;
                 }
                 
-                var setProp = textProperty.GetSetMethod();
-                if (setProp == null)
+                var setter = textProperty.GetSetMethod();
+                if (setter == null)
                 {
                     Log.LogWarning("Text.set_text method not found");
                     return;
                 }
                 
                 var postfix = typeof(TextPatches).GetMethod("OnUnityTextSet", BindingFlags.NonPublic | BindingFlags.Static);
-                harmony.Patch(setProp, postfix: new HarmonyMethod(postfix));
+                harmony.Patch(setter, postfix: new HarmonyMethod(postfix));
             }
             catch (Exception ex)
             {
@@ -306,15 +306,15 @@ namespace RagingLoopAccessibility.Patches
                     return;
                 }
 
-                var setProp = textMeshProp.GetSetMethod();
-                if (setProp == null)
+                var setter = textMeshProp.GetSetMethod();
+                if (setter == null)
                 {
                     Log.LogWarning("TextMesh.set_text method not found");
                     return;
                 }
 
                 var postfix = typeof(TextPatches).GetMethod("OnTextMeshSet", BindingFlags.NonPublic | BindingFlags.Static);
-                harmony.Patch(setProp, postfix: new HarmonyMethod(postfix));
+                harmony.Patch(setter, postfix: new HarmonyMethod(postfix));
             }
             catch (Exception ex)
             {
@@ -355,13 +355,13 @@ namespace RagingLoopAccessibility.Patches
                                 propNameLower.Equals("bodytext") || 
                                 propNameLower.Equals("text"))
                             {
-                                var setProp = prop.GetSetMethod(true);
-                                if (setProp == null) continue;
+                                var setter = prop.GetSetMethod(true);
+                                if (setter == null) continue;
                                 
                                 try
                                 {
                                     var postfix = typeof(TextPatches).GetMethod("OnGamePropertySet", BindingFlags.NonPublic | BindingFlags.Static);
-                                    harmony.Patch(setProp, postfix: new HarmonyMethod(postfix));
+                                    harmony.Patch(setter, postfix: new HarmonyMethod(postfix));
                                     patchCount++;
                                 }
                                 catch (Exception ex)
