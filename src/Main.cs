@@ -129,7 +129,7 @@ namespace RagingLoopAccessibility.Core
 
             // Flush deferred dialogs after Update so engine UI updates can settle,
             // and Name/Message can be paired reliably.
-            Patches.TextPatches.ProcessPendingDialog();
+            TextPatches.ProcessPendingDialog();
             HandleRepeatCurrentTextInput();
         }
 
@@ -145,7 +145,7 @@ namespace RagingLoopAccessibility.Core
 
             try
             {
-                var scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
+                var scene = SceneManager.GetActiveScene();
                 // R only works in the scene that hosts dialog; elsewhere the key does nothing.
                 if (scene.name != "MainScene") return;
 

@@ -232,8 +232,7 @@ namespace RagingLoopAccessibility.Core
                         var voiceVolume = voiceVolumeField.GetValue(common);
                         if (NotNull(voiceVolume))
                         {
-                            var arrType = voiceVolume.GetType();
-                            var itemProp = arrType.GetProperty("Item");
+                            var itemProp = voiceVolume.GetType().GetProperty("Item");
                             if (NotNull(itemProp))
                             {
                                 try
@@ -384,7 +383,7 @@ namespace RagingLoopAccessibility.Core
                 }
             }
 
-            Log.LogWarning(($"Could not click {btn.gameObject.name}"));
+            Log.LogWarning($"Could not click {btn.gameObject.name}");
         }
 
         private static string GetButtonTextTitle(Component btn)
@@ -555,10 +554,8 @@ namespace RagingLoopAccessibility.Core
             if (IsNull(_buttonType))
                 return;
 
-            string sn = sceneName;
-
             // Announcement and option row discovery for OptionScene on activation
-            if (sn == "OptionScene")
+            if (sceneName == "OptionScene")
             {
                 // A count of -1 marks the first scan since entering OptionScene, so the help text
                 // is spoken only once per visit.
@@ -683,12 +680,12 @@ namespace RagingLoopAccessibility.Core
                     // are also left out of the main and extras lists.
                     if (goName.Contains("black") || goName.Contains("background") || goName.Contains("dummy"))
                         continue;
-                    if (sn == "MainScene" && goName.Contains("b01"))
+                    if (sceneName == "MainScene" && goName.Contains("b01"))
                         continue;
-                    if (sn == "ExtraScene" && goName.Contains("b01"))
+                    if (sceneName == "ExtraScene" && goName.Contains("b01"))
                         continue;
 
-                    bool isExtra = IsExtraContentScene(sn);
+                    bool isExtra = IsExtraContentScene(sceneName);
                     // A button is kept only if it has a readable name. Extra content scenes may
                     // also take a name from the component itself, not only from the object name.
                     bool hasName = !string.IsNullOrEmpty(GetButtonReadableName(comp.gameObject.name)) || (isExtra && !string.IsNullOrEmpty(GetButtonReadableName(comp)));
@@ -700,7 +697,7 @@ namespace RagingLoopAccessibility.Core
             }
 
             // Sort buttons
-            if (!dialogHandled && sn == "ExtraScene")
+            if (!dialogHandled && sceneName == "ExtraScene")
             {
                 // On the extras screen buttons are ordered by ascending world y; everywhere else
                 // they are ordered left to right by x. A dialog's buttons keep their No-first order.
@@ -724,7 +721,7 @@ namespace RagingLoopAccessibility.Core
                 _lastButtonCount = _buttons.Count;
                 
                 // Never announce or read generic standard buttons in OptionScene context.
-                if (_buttons.Count > 0 && sn != "OptionScene")
+                if (_buttons.Count > 0 && sceneName != "OptionScene")
                 {
                     _currentIndex = 0;
                     ReadButton();
@@ -786,7 +783,7 @@ namespace RagingLoopAccessibility.Core
                 {
                     // The first run of digits sets the slot number, so "slot_12" reads as "Save
                     // Slot 12". A run too long for an int makes Parse throw.
-                    int num = System.Int32.Parse(match.Groups[1].Value);
+                    int num = int.Parse(match.Groups[1].Value);
                     if (num == 0) return L("Auto Save", "自动存档", "オートセーブ");
                     return L("Save Slot " + num, "存档 " + num, "セーブ " + num);
                 }

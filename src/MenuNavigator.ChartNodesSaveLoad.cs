@@ -8,7 +8,6 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using HarmonyLib;
 using BepInEx;
-using RagingLoopAccessibility.Core;
 
 namespace RagingLoopAccessibility.Core
 {
@@ -761,10 +760,9 @@ namespace RagingLoopAccessibility.Core
             _saveLoadSceneInitialized = true;
 
             bool isSaveMode = false;
-            Type saveLoadType2 = Type.GetType("SaveLoadScene, Assembly-CSharp");
-            if (NotNull(saveLoadType2))
+            if (NotNull(saveLoadType))
             {
-                FieldInfo modeField = saveLoadType2.GetField("SaveLoadMode", BindingFlags.Public | BindingFlags.Static);
+                FieldInfo modeField = saveLoadType.GetField("SaveLoadMode", BindingFlags.Public | BindingFlags.Static);
                 if (NotNull(modeField))
                 {
                     isSaveMode = (modeField.GetValue(null)?.ToString() ?? "") == "Save";

@@ -75,7 +75,7 @@ namespace RagingLoopAccessibility.Core
         {
             try
             {
-                Type mainSceneType = System.Type.GetType("MainScene, Assembly-CSharp");
+                Type mainSceneType = Type.GetType("MainScene, Assembly-CSharp");
                 if (NotNull(mainSceneType))
                 {
                     UnityEngine.Object mainScene = UnityEngine.Object.FindObjectOfType(mainSceneType);
@@ -114,7 +114,7 @@ namespace RagingLoopAccessibility.Core
                 // lookup. The MainScene lookup above is repeated on every call.
                 if (IsNull(_saveDataType))
                 {
-                    _saveDataType = System.Type.GetType("SaveData, Assembly-CSharp");
+                    _saveDataType = Type.GetType("SaveData, Assembly-CSharp");
                 }
 
                 if (IsNull(_saveDataType))
@@ -222,7 +222,7 @@ namespace RagingLoopAccessibility.Core
             if (IsNull(btn) || IsDestroyed(btn)) return "";
             try
             {
-                Type mainSceneType = System.Type.GetType("MainScene, Assembly-CSharp");
+                Type mainSceneType = Type.GetType("MainScene, Assembly-CSharp");
                 if (IsNull(mainSceneType)) return "";
 
                 UnityEngine.Object mainScene = UnityEngine.Object.FindObjectOfType(mainSceneType);
@@ -381,7 +381,7 @@ namespace RagingLoopAccessibility.Core
             {
                 if (IsNull(_backlogSceneType))
                 {
-                    _backlogSceneType = System.Type.GetType("BacklogScene, Assembly-CSharp");
+                    _backlogSceneType = Type.GetType("BacklogScene, Assembly-CSharp");
                 }
                 if (IsNull(_backlogSceneType)) return;
 
@@ -538,7 +538,7 @@ namespace RagingLoopAccessibility.Core
         /// </summary>
         private static void HandleChartDetailSceneInput()
         {
-            Type sceneType = System.Type.GetType("ChartDetailScene, Assembly-CSharp");
+            Type sceneType = Type.GetType("ChartDetailScene, Assembly-CSharp");
             object scene = null;
             if (NotNull(sceneType))
             {
@@ -551,7 +551,7 @@ namespace RagingLoopAccessibility.Core
                 InitializeChartDetailScene();
             }
 
-            Type keyInputType = System.Type.GetType("KeyInput, Assembly-CSharp");
+            Type keyInputType = Type.GetType("KeyInput, Assembly-CSharp");
             if (NotNull(keyInputType))
             {
                 // KeyInput.AllLock is set on every frame this screen runs, so the game's own key
@@ -703,7 +703,7 @@ namespace RagingLoopAccessibility.Core
                     }
                 }
 
-                Type chartSceneType = System.Type.GetType("ChartDetailScene, Assembly-CSharp");
+                Type chartSceneType = Type.GetType("ChartDetailScene, Assembly-CSharp");
                 if (NotNull(chartSceneType))
                 {
                     UnityEngine.Object chartScene = UnityEngine.Object.FindObjectOfType(chartSceneType);
@@ -743,7 +743,7 @@ namespace RagingLoopAccessibility.Core
 
                 ResetChartDetailScene();
 
-                Type gameType = System.Type.GetType("Game, Assembly-CSharp");
+                Type gameType = Type.GetType("Game, Assembly-CSharp");
                 if (NotNull(gameType))
                 {
                     MethodInfo returnSceneMethod = gameType.GetMethod("ReturnScene", BindingFlags.Public | BindingFlags.Static);
@@ -792,7 +792,7 @@ namespace RagingLoopAccessibility.Core
             _currentProgressNodeIndex = -1;
 
             string currentChartLabel = null;
-            Type saveDataType = System.Type.GetType("SaveData, Assembly-CSharp");
+            Type saveDataType = Type.GetType("SaveData, Assembly-CSharp");
             if (NotNull(saveDataType))
             {
                 FieldInfo slotField = saveDataType.GetField("Slot", BindingFlags.Public | BindingFlags.Static);
@@ -841,7 +841,7 @@ namespace RagingLoopAccessibility.Core
                 }
             }
 
-            Type sceneType = System.Type.GetType("ChartDetailScene, Assembly-CSharp");
+            Type sceneType = Type.GetType("ChartDetailScene, Assembly-CSharp");
             if (NotNull(sceneType))
             {
                 UnityEngine.Object scene = UnityEngine.Object.FindObjectOfType(sceneType);

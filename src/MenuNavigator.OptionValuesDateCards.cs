@@ -945,8 +945,7 @@ namespace RagingLoopAccessibility.Core
                 if (IsNull(indexer))
                     return false;
 
-                var key = charId;
-                var raw = indexer.GetValue(dict, new object[] { key });
+                var raw = indexer.GetValue(dict, new object[] { charId });
                 if (IsNull(raw))
                     return false;
 

@@ -379,7 +379,7 @@ namespace RagingLoopAccessibility.Core
                             string firstTitle = titleArray[0];
                             foreach (char c in firstTitle)
                             {
-                                if (c > 127 && c > 255)
+                                if (c > 255)
                                 {
                                     _isChinesePatchInstalled = true;
                                     return true;
@@ -826,17 +826,16 @@ namespace RagingLoopAccessibility.Core
             {
                 try
                 {
-                    // The cast to UnityEngine.Object uses Unity's overloaded equality, which
-                    // catches rows that were destroyed but are still referenced. Reading the name
-                    // will throw on such objects, which also marks the row as gone.
-                    UnityEngine.Object unityObj = (UnityEngine.Object)optionRow;
-                    if (unityObj == null)
+                    // Unity's overloaded equality catches rows that were destroyed but are still
+                    // referenced. Reading the name will throw on such objects, which also marks
+                    // the row as gone.
+                    if (optionRow == null)
                     {
                         isNull = true;
                     }
                     else
                     {
-                        var goName = unityObj.name;
+                        _ = optionRow.name;
                     }
                 }
                 catch
@@ -1132,7 +1131,7 @@ namespace RagingLoopAccessibility.Core
                 Component btn = valueButtons[i];
                 // The first value button whose name contains "_on" is taken as the current one; if
                 // none matches, the index is 0.
-                if (btn.gameObject.name.Contains("_on") || btn.gameObject.name.EndsWith("_on"))
+                if (btn.gameObject.name.Contains("_on"))
                     return i;
             }
             

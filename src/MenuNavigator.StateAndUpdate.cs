@@ -353,10 +353,9 @@ namespace RagingLoopAccessibility.Core
                 }
 
                 // Fallback: invoke OnClicked directly
-                var buttonType = _buttonType;
                 // Reached when KeyInput is missing, when it has no Submit method, or when Submit
                 // threw.
-                var onClickedField = buttonType.GetField("OnClicked", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                var onClickedField = _buttonType.GetField("OnClicked", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (IsNull(onClickedField)) return;
 
                 var onClicked = onClickedField.GetValue(btn);

@@ -1095,14 +1095,14 @@ namespace RagingLoopAccessibility.Core
         }
         private static bool IsSelectionButtonEnabled(Component btn)
         {
-            if (IsNull(btn) || IsDestroyed((UnityEngine.Object)btn))
+            if (IsNull(btn) || IsDestroyed(btn))
             {
                 return false;
             }
 
             try
             {
-                PropertyInfo enabledProp = ((object)btn).GetType().GetProperty("Enabled", BindingFlags.Public | BindingFlags.Instance);
+                PropertyInfo enabledProp = btn.GetType().GetProperty("Enabled", BindingFlags.Public | BindingFlags.Instance);
                 if (IsNull(enabledProp))
                 {
                     // When enabled state cannot be read, the choice is treated as enabled, so such
@@ -1149,7 +1149,7 @@ namespace RagingLoopAccessibility.Core
 
         private static string GetSelectionButtonRawText(Component btn)
         {
-            if (IsNull(btn) || IsDestroyed((UnityEngine.Object)btn))
+            if (IsNull(btn) || IsDestroyed(btn))
             {
                 return "";
             }
@@ -1159,7 +1159,7 @@ namespace RagingLoopAccessibility.Core
                 // Text sources are tried in order: the Text property as a TextMesh, then the Text
                 // field as a TextMesh, then as a GameObject holding a TextMesh or a UI Text, and
                 // finally the first child TextMesh. The first non-empty text wins.
-                PropertyInfo textProp = ((object)btn).GetType().GetProperty("Text", BindingFlags.Public | BindingFlags.Instance);
+                PropertyInfo textProp = btn.GetType().GetProperty("Text", BindingFlags.Public | BindingFlags.Instance);
                 if (NotNull(textProp))
                 {
                     object propVal = textProp.GetValue(btn, null);
@@ -1170,7 +1170,7 @@ namespace RagingLoopAccessibility.Core
                     }
                 }
 
-                FieldInfo textField = ((object)btn).GetType().GetField("Text", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                FieldInfo textField = btn.GetType().GetField("Text", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (NotNull(textField))
                 {
                     object fieldVal = textField.GetValue(btn);
@@ -1196,7 +1196,7 @@ namespace RagingLoopAccessibility.Core
                             Component uiText = fieldGo.GetComponent("Text");
                             if (NotNull(uiText))
                             {
-                                PropertyInfo uiTextProp = ((object)uiText).GetType().GetProperty("text", BindingFlags.Public | BindingFlags.Instance);
+                                PropertyInfo uiTextProp = uiText.GetType().GetProperty("text", BindingFlags.Public | BindingFlags.Instance);
                                 if (NotNull(uiTextProp))
                                 {
                                     string uiTextVal = uiTextProp.GetValue(uiText, null) as string;
