@@ -124,7 +124,7 @@ namespace RagingLoopAccessibility.Core
 
         private void Update()
         {
-            // Update menu navigator (D-Pad and free-roam handling).
+            // Update menu navigator (keyboard navigation of the game's screens).
             MenuNavigator.DoUpdate();
 
             // Flush deferred dialogs after Update so engine UI updates can settle,

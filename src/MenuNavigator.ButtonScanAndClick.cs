@@ -291,7 +291,7 @@ namespace RagingLoopAccessibility.Core
         {
             if (IsNull(btn)) return;
 
-            // Method 1: ActionTarget + ActionMethod fields
+            // ActionTarget + ActionMethod fields
             var actionTargetField = _buttonType.GetField("ActionTarget",
                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             var actionMethodField = _buttonType.GetField("ActionMethod",
@@ -311,7 +311,7 @@ namespace RagingLoopAccessibility.Core
                 }
             }
 
-            // Method 2: OnPressed delegate
+            // OnPressed and OnReleased delegates
             var pressedField = _buttonType.GetField("OnPressed",
                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             var releasedField = _buttonType.GetField("OnReleased",

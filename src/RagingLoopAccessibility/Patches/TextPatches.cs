@@ -412,11 +412,11 @@ namespace RagingLoopAccessibility.Patches
             try
             {
                 string objName = obj?.name?.ToLower() ?? "";
-                // When adding new properties like Name and Message in bulk manner, checking for both occurs as well
-                // Which can cause one-off problems
+                // Objects named Name and Message are already read by the Message.Mes hook, so they
+                // are skipped here.
                 if (objName == "name" || objName == "message") 
                 {
-                    return; // We already have logic for this in our new properties
+                    return;
                 }
                 
                 // Also get parent name for additional context
