@@ -176,11 +176,11 @@ namespace RagingLoopAccessibility.Core
                 return;
             
             FieldInfo onClickedField = slotButton.GetType().GetField("OnClicked", BindingFlags.Instance | BindingFlags.Public);
-            if (!NotNull(onClickedField))
+            if (IsNull(onClickedField))
                 return;
             
-            System.Delegate onClicked = onClickedField.GetValue(slotButton) as System.Delegate;
-            if (!NotNull(onClicked))
+            Delegate onClicked = onClickedField.GetValue(slotButton) as Delegate;
+            if (IsNull(onClicked))
                 return;
             
             try
@@ -1027,7 +1027,7 @@ namespace RagingLoopAccessibility.Core
                 FieldInfo centerkeyTaskField = _buttonType.GetField("CenterkeyTask", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 if (NotNull(centerkeyTaskField))
                 {
-                    System.Delegate centerkeyTask = centerkeyTaskField.GetValue(button) as System.Delegate;
+                    Delegate centerkeyTask = centerkeyTaskField.GetValue(button) as Delegate;
                     if (NotNull(centerkeyTask))
                     {
                         centerkeyTask.DynamicInvoke();
